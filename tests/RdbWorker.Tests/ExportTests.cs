@@ -96,11 +96,12 @@ namespace Elrirex.Rdb.Tests
             return rows;
         }
 
-        static string Bundle(Job job, string subject)
+        static Dictionary<string, object> Row(Job job, string subject)
         {
-            var row = Manifest(job).Last(r => JsonIo.Text((Dictionary<string, object>)r["item"], "subject") == subject);
-            return Path.Combine(Root(job), JsonIo.Text(row, "bundle"));
+            return Manifest(job).Last(r => JsonIo.Text((Dictionary<string, object>)r["item"], "subject") == subject);
         }
+
+        static string Bundle(Job job, string subject) { return Path.Combine(Root(job), JsonIo.Text(Row(job, subject), "bundle")); }
 
         static string Key(Job job, byte[] entry)
         {
@@ -177,8 +178,8 @@ namespace Elrirex.Rdb.Tests
             Job views = Mailbox();
             views.IncludeAssociated = views.IncludeSoftDeleted = true;
             Assert.Equal(5, Run(views).Saved);
-            Assert.EndsWith("|associated", JsonIo.Text(Manifest(views).Single(r => JsonIo.Text((Dictionary<string, object>)r["item"], "subject") == "Associated mail"), "key"));
-            Assert.EndsWith("|soft-deleted", JsonIo.Text(Manifest(views).Single(r => JsonIo.Text((Dictionary<string, object>)r["item"], "subject") == "Deleted mail"), "key"));
+            Assert.EndsWith("|associated", JsonIo.Text(Row(views, "Associated mail"), "key"));
+            Assert.EndsWith("|soft-deleted", JsonIo.Text(Row(views, "Deleted mail"), "key"));
         }
 
         [Fact]
