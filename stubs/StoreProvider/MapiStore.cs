@@ -15,7 +15,7 @@ namespace Microsoft.Mapi
 
     [Flags] public enum OpenStoreFlag { None = 0, UseAdminPrivilege = 1, NoMail = 2, OverrideHomeMdb = 4 }
 
-    [Flags] public enum ContentsTableFlags { None = 0, Associated = 1, SoftDeletes = 2 }
+    [Flags] public enum ContentsTableFlags { None = 0, Associated = 1, ShowSoftDeletes = 2 }
 
     public sealed class NotFoundException : Exception { public NotFoundException(string message) : base(message) { } }
 
@@ -70,7 +70,7 @@ namespace Microsoft.Mapi
 
         public MapiTable GetContentsTable(ContentsTableFlags flags)
         {
-            return new MapiTable((flags & ContentsTableFlags.Associated) != 0 ? Associated : (flags & ContentsTableFlags.SoftDeletes) != 0 ? Deleted : Messages);
+            return new MapiTable((flags & ContentsTableFlags.Associated) != 0 ? Associated : (flags & ContentsTableFlags.ShowSoftDeletes) != 0 ? Deleted : Messages);
         }
 
         public MapiTable GetHierarchyTable() { return new MapiTable(Folders); }

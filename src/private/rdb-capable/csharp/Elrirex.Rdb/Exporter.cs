@@ -74,7 +74,7 @@ namespace Elrirex.Rdb
                 {
                     value = view == "associated"
                         ? MapiAdapter.Flag(flags, "Associated", "AssociatedContents")
-                        : MapiAdapter.Flag(flags, "SoftDeletes", "SoftDeleted");
+                        : MapiAdapter.Flag(flags, "SoftDeletes", "SoftDeleted", "ShowSoftDeletes");
                 }
                 catch (UnsupportedApiException) { continue; }
                 return api.Call(folder, name, value);
