@@ -38,7 +38,7 @@ namespace Elrirex.Rdb
                 mailbox = api.OpenMailbox(job.ServerDn, job.ServerFqdn, job.AdminLegacyDn,
                     Guid.Parse(job.MailboxGuid), Guid.Parse(job.DatabaseGuid), progress.Tick);
 
-                Object actual = MapiAdapter.Member(mailbox, "MailboxGuid");
+                object actual = MapiAdapter.Member(mailbox, "MailboxGuid");
                 if (actual is Guid && (Guid)actual != Guid.Parse(job.MailboxGuid))
                     throw new InvalidDataException("Opened mailbox GUID differs from requested RDB mailbox.");
 
@@ -61,7 +61,7 @@ namespace Elrirex.Rdb
             }
         }
 
-        private Object Table(object folder, string name, string view)
+        private object Table(object folder, string name, string view)
         {
             if (view == "normal") return api.Call(folder, name);
             MethodInfo[] candidates = folder.GetType().GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public)
@@ -214,10 +214,10 @@ namespace Elrirex.Rdb
                 string workingFolder = output.Temporary();
                 progress.Operation(key, "item", "read-and-write-mime");
                 MimeWriter writer = new MimeWriter(api, workingFolder, job.MaxBodyMiB, progress.Tick);
-                System.Collections.Generic.Dictionary<string, object> writeResult =
+                Dictionary<string, object> writeResult =
                     writer.Write(message, Path.Combine(workingFolder, "message.eml"), key, 0);
 
-                System.Collections.Generic.Dictionary<string, object> identity = new System.Collections.Generic.Dictionary<string, object> {
+                Dictionary<string, object> identity = new Dictionary<string, object> {
                     { "container_kind", "rdb" },
                     { "server", job.ServerFqdn },
                     { "database_guid", job.DatabaseGuid },
@@ -228,10 +228,10 @@ namespace Elrirex.Rdb
                     { "entry_id_hex", entryHex },
                     { "view", view }
                 };
-                System.Collections.Generic.Dictionary<string, object> metadata = new System.Collections.Generic.Dictionary<string, object> {
+                Dictionary<string, object> metadata = new Dictionary<string, object> {
                     { "source", identity },
                     { "item", writeResult },
-                    { "provenance", new System.Collections.Generic.Dictionary<string, object> {
+                    { "provenance", new Dictionary<string, object> {
                         { "parser", "elrirex-rdb-server" },
                         { "parser_version", Worker.Version },
                         { "exchange_line", job.ExchangeLine },

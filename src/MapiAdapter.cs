@@ -76,7 +76,7 @@ namespace Elrirex.Rdb
             // Log every enum argument of the chosen logon so the administrative flag is auditable.
             foreach (var dbg in chosen.Key.GetParameters().Select((p,i)=>new{Parameter=p,Value=chosen.Value[i]})) { if (dbg.Parameter.ParameterType.IsEnum) trace("LOGON FLAGS: "+dbg.Parameter.Name+"="+dbg.Value); }
             object store = Invoke(chosen.Key, null, chosen.Value);
-            if (store == null) throw new System.IO.IOException("OpenMailbox returned null (possible wrong server). No ordinary-mailbox fallback is allowed.");
+            if (store == null) throw new IOException("OpenMailbox returned null (possible wrong server). No ordinary-mailbox fallback is allowed.");
             if (!storeType.IsInstanceOfType(store)) { Dispose(store); throw new UnsupportedApiException("OpenMailbox returned an unexpected object."); }
             return store;
         }

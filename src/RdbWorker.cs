@@ -153,7 +153,7 @@ namespace Elrirex.Rdb
                 JsonIo.ReadLines(checkpoint,delegate(Dictionary<string,object> row)
                 {
                     pulse();
-                    if((long)JsonIo.Number(row,"version")!=3||JsonIo.Text(row,"scope")!=scope) throw new InvalidDataException("Checkpoint scope/version mismatch.");
+                    if(JsonIo.Number(row,"version")!=3||JsonIo.Text(row,"scope")!=scope) throw new InvalidDataException("Checkpoint scope/version mismatch.");
                     string key=JsonIo.Text(row,"key"), bundle=JsonIo.Text(row,"bundle"), metadataHash=JsonIo.Text(row,"metadata_sha256");
                     if(string.IsNullOrEmpty(key)||string.IsNullOrEmpty(bundle)||metadataHash.Length!=64) throw new InvalidDataException("Incomplete checkpoint record.");
                     if(ValidateBundle(bundle,metadataHash)) done.Add(key);
