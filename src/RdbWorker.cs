@@ -23,7 +23,7 @@ namespace Elrirex.Rdb
 
     public sealed class Result
     {
-        public string Status = "running", Error = string.Empty, WorkerVersion = "2.0.0-preview.2";
+        public string Status = "running", Error = string.Empty, WorkerVersion = Worker.Version;
         public string MailboxGuid, ExchangeLine, StartedUtc = DateTime.UtcNow.ToString("o"), FinishedUtc;
         public bool Retryable;
         public int Saved, Resumed, Seen, NonMail, ItemErrors, FolderErrors, Excluded, Folders;
