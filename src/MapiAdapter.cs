@@ -74,7 +74,7 @@ namespace Elrirex.Rdb
             var chosen = matches.OrderBy(c => c.Key.Name == "OpenMailboxNoRedirect" ? 0 : 1).ThenBy(c => c.Key.GetParameters().Any(p => p.ParameterType == typeof(WindowsIdentity)) ? 0 : 1).ThenBy(c => c.Value.Length).ThenBy(c => Signature(c.Key), StringComparer.Ordinal).First();
             trace("LOGON: " + Signature(chosen.Key)); pulse();
             // Log every enum argument of the chosen logon so the administrative flag is auditable.
-            foreach (var dbg in chosen.Key.GetParameters().Select((p,i)=>new{Parameter=p,Value=chosen.Value[i]})) { if (dbg.Parameter.ParameterType.IsEnum) trace("LOGON FLAGS: "+dbg.Parameter.Name+"="+dbg.Value); }
+            foreach (var argument in chosen.Key.GetParameters().Select((p,i)=>new{Parameter=p,Value=chosen.Value[i]})) { if (argument.Parameter.ParameterType.IsEnum) trace("LOGON FLAGS: "+argument.Parameter.Name+"="+argument.Value); }
             object store = Invoke(chosen.Key, null, chosen.Value);
             if (store == null) throw new IOException("OpenMailbox returned null (possible wrong server). No ordinary-mailbox fallback is allowed.");
             if (!storeType.IsInstanceOfType(store)) { Dispose(store); throw new UnsupportedApiException("OpenMailbox returned an unexpected object."); }

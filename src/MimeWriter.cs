@@ -323,7 +323,7 @@ namespace Elrirex.Rdb
                         if (name.Length == 0) name = "attachment-" + number;
                         string target = FileName(method == 5 ? ".eml" : ".attachment");
                         var part = new MimePart { Name = name, File = target, ContentId = Clean(info.Text(0x3712001F)).Trim('<', '>') };
-                        var dict = new Dictionary<string, object> { { "number", number }, { "method", method }, { "name", name },
+                        var attachmentOut = new Dictionary<string, object> { { "number", number }, { "method", method }, { "name", name },
                             { "content_id", part.ContentId }, { "file", Path.GetFileName(target) } };
                         if (method == 5)
                         {
@@ -332,7 +332,7 @@ namespace Elrirex.Rdb
                             {
                                 embedded = api.Embedded(attachment);
                                 if (embedded == null) throw new IOException("Embedded message unavailable.");
-                                dict["embedded"] = Write(embedded, target, sourceKey + "|attachment=" + number, depth + 1);
+                                attachmentOut["embedded"] = Write(embedded, target, sourceKey + "|attachment=" + number, depth + 1);
                             }
                             finally
                             {
@@ -357,7 +357,7 @@ namespace Elrirex.Rdb
                         else throw new UnsupportedApiException("External/unsupported attachment method=" + method + "; message NOT checkpointed.");
                         part.Inline = part.ContentId.Length > 0 && html != null;
                         if (part.Inline) inline.Add(part); else attachments.Add(part);
-                        attachmentsOut.Add(dict);
+                        attachmentsOut.Add(attachmentOut);
                         }
                         finally
                         {

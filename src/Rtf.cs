@@ -12,11 +12,11 @@ namespace Elrirex.Rdb
             {
                 throw new InvalidDataException("Compressed RTF header truncated.");
             }
-            uint stream = BitConverter.ToUInt32(bytes, 0);
+            uint compressedSize = BitConverter.ToUInt32(bytes, 0);
             uint raw = BitConverter.ToUInt32(bytes, 4);
             uint magic = BitConverter.ToUInt32(bytes, 8);
             uint crc32Field = BitConverter.ToUInt32(bytes, 12);
-            if ((long)stream + 4 != bytes.Length || raw > (uint)limit)
+            if ((long)compressedSize + 4 != bytes.Length || raw > (uint)limit)
             {
                 throw new InvalidDataException("Compressed RTF size invalid or over limit.");
             }
